@@ -69,13 +69,14 @@ namespace IXROTIX.CommonComponent
 
             StackTrace stackTrace = new StackTrace();
             // Frame 1 is the direct caller of this method; when reached through LogException it
-            // names LogException, not the original caller.
-            StackFrame frame = stackTrace.GetFrame(1);
+            // names LogException, so the original caller is taken from frame 2.
+            StackFrame frame = stackTrace.GetFrame(boException ? 2 : 1);
             MethodBase Calling_method = frame.GetMethod();
 
             //Setting values to be used by RollingFileAppender
             log4net.ThreadContext.Properties["Method"]          = Calling_method.Name;
             log4net.ThreadContext.Properties["LogMessage"]      = Message;
+            log4net.ThreadContext.Properties["SourceId"] = "";
             log4net.ThreadContext.Properties["Source"] = LogSource;
             // DateTime.Now.ToString() follows the current thread's culture, so the text format
             // differs between machines.
@@ -148,13 +149,13 @@ namespace IXROTIX.CommonComponent
             loglog = loglog + "Log Message: " + Message + System.Environment.NewLine;
 
             StackTrace stackTrace = new StackTrace();           // get call stack
-            StackFrame frame = stackTrace.GetFrame(1);
+            StackFrame frame = stackTrace.GetFrame(boException ? 2 : 1);
             MethodBase Calling_method = frame.GetMethod();
 
             //Setting values to be used by RollingFileAppender
             log4net.ThreadContext.Properties["Method"]          = Calling_method.Name;
             log4net.ThreadContext.Properties["LogMessage"]      = Message;
-            // SourceId is set only by this overload; the other one never clears it, so an earlier
+            // SourceId is set only by this overload; the other one blanks it, so no earlier
             // value stays on the thread.
             log4net.ThreadContext.Properties["SourceId"]        = SourceId;
             log4net.ThreadContext.Properties["Source"]          = LogSource;
