@@ -62,10 +62,11 @@ namespace IXROTIX.CommonComponent.Tests
             LogUtility.LogMessage(7, "Ids", "with id", LogUtility.LogLevel.WARN);
             LogUtility.LogMessage("Ids", "without id", LogUtility.LogLevel.WARN);
 
-            Assert.Contains("Source=Ids SourceId=7 Method=", Entry("with id"));
-            Assert.Contains(NL + "Log Source Id : 7" + NL, Entry("with id"));
-            Assert.Contains("Source=Ids SourceId= Method=", Entry("without id"));
-            Assert.DoesNotContain("Log Source Id", Entry("without id"));
+            string withId = Entry("with id"), withoutId = Entry("without id");
+            Assert.Contains("Source=Ids SourceId=7 Method=", withId);
+            Assert.Contains(NL + "Log Source Id : 7" + NL, withId);
+            Assert.Contains("Source=Ids SourceId= Method=", withoutId);
+            Assert.DoesNotContain("Log Source Id", withoutId);
         }
 
         [Fact]
@@ -73,7 +74,7 @@ namespace IXROTIX.CommonComponent.Tests
         {
             var inner = new DetailedException();
             inner.AdditionalInformation["OrderId"] = "1234";
-            Exception caught = Catch(() => { throw new InvalidOperationException("outer", inner); });
+            Exception caught = Record.Exception(new Action(() => { throw new InvalidOperationException("outer", inner); }));
 
             LogUtility.LogException("Errors", "chain", LogUtility.LogLevel.ERROR, caught, null);
 
@@ -126,19 +127,6 @@ namespace IXROTIX.CommonComponent.Tests
             }
             return Regex.Split(log, "(?m)^(?=.* (?:DEBUG|INFO|WARN|ERROR|FATAL) +Source=)")
                 .LastOrDefault(e => e.Contains(NL + "Log Message: " + message + NL));
-        }
-
-        private static Exception Catch(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception ex)
-            {
-                return ex;
-            }
-            return null;
         }
 
         public class DetailedException : Exception
