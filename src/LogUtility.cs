@@ -30,10 +30,12 @@ namespace IXROTIX.CommonComponent
         private static readonly ILog _Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// These two flags are static, not per thread, so they are shared across all callers; they
-        /// are set by LogException and cleared by the next LogMessage call.
+        /// These two flags are kept per thread, like the ThreadContext data they point at; they
+        /// are set by LogException and cleared by the next LogMessage call on the same thread.
         /// </summary>
+        [ThreadStatic]
         private static bool boException = false;
+        [ThreadStatic]
         private static bool boHTTPContext = false;
 
         #endregion
@@ -277,9 +279,8 @@ namespace IXROTIX.CommonComponent
             // A single Read may return fewer bytes than asked; its return value is ignored, and
             // lengths above int.MaxValue do not fit the cast.
             pInputStream.Read(lBytes, 0, (int)pInputStream.Length);
-            // ASCII decoding turns every byte above 127 into '?', so non-ASCII bodies lose
-            // characters.
-            return Encoding.ASCII.GetString(lBytes);
+            // UTF-8 decoding reads ASCII bodies as before and keeps non-ASCII characters.
+            return Encoding.UTF8.GetString(lBytes);
         }
 
         /// <summary>

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using IXROTIX.CommonComponent;
@@ -13,7 +15,7 @@ using Xunit;
 namespace IXROTIX.CommonComponent.Tests
 {
     /// <summary>
-    /// One class only: LogUtility's two flags are static, and xunit runs classes in parallel.
+    /// One class only: the configure test resets log4net, and xunit runs classes in parallel.
     /// Each test finds its own entries in the file the shipped RollingFileAppender writes.
     /// </summary>
     public class LogUtilityTests
@@ -107,6 +109,30 @@ namespace IXROTIX.CommonComponent.Tests
         }
 
         [Fact]
+        public void LogExceptionKeepsItsDataWhenAnotherThreadLogsMeanwhile()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            // LogMessage formats CreatedTime after LogException has raised its flags: another thread logs right then.
+            Thread.CurrentThread.CurrentCulture = new DateFormatHook(() =>
+            {
+                var other = new Thread(() => LogUtility.LogMessage("Threads", "other thread", LogUtility.LogLevel.INFO));
+                other.Start();
+                other.Join();
+            });
+            try
+            {
+                LogUtility.LogException("Threads", "this thread", LogUtility.LogLevel.ERROR, new Exception("failed"), null);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Contains("StackTrace : " + NL, Entry("this thread"));
+            Assert.DoesNotContain("StackTrace", Entry("other thread"));
+        }
+
+        [Fact]
         public void LogExceptionWithoutAnExceptionWritesNothingAndThrowsNothing()
         {
             LogUtility.LogException("Null", "no exception", LogUtility.LogLevel.ERROR, null, null);
@@ -132,6 +158,26 @@ namespace IXROTIX.CommonComponent.Tests
         public class DetailedException : Exception
         {
             public Dictionary<string, string> AdditionalInformation { get; } = new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// Runs an action the first time date formatting asks this culture for its format.
+        /// </summary>
+        private class DateFormatHook : CultureInfo
+        {
+            private Action hook;
+
+            public DateFormatHook(Action hook) : base("")
+            {
+                this.hook = hook;
+            }
+
+            public override object GetFormat(Type formatType)
+            {
+                Action run = formatType == typeof(DateTimeFormatInfo) ? Interlocked.Exchange(ref hook, null) : null;
+                run?.Invoke();
+                return base.GetFormat(formatType);
+            }
         }
 
         /// <summary>
